@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 
+// NativeRequest's fields are set by JavaScriptSerializer through reflection.
+#pragma warning disable 0649
+
 namespace SessionDesk.Companion
 {
-    // Lower-case public fields, because JavaScriptSerializer uses member names as the JSON keys.
-    internal sealed class NativeRequest
+    internal class NativeRequest
     {
         public string action;
         public int? minCount;
@@ -14,7 +16,7 @@ namespace SessionDesk.Companion
         public RectInfo bounds;
     }
 
-    internal sealed class RectInfo
+    internal class RectInfo
     {
         public int left;
         public int top;
@@ -22,7 +24,7 @@ namespace SessionDesk.Companion
         public int height;
     }
 
-    internal sealed class ErrorResponse
+    internal class ErrorResponse
     {
         public bool ok;
         public string error;
@@ -34,7 +36,7 @@ namespace SessionDesk.Companion
         }
     }
 
-    internal sealed class PingResponse
+    internal class PingResponse
     {
         public bool ok;
         public string version;
@@ -49,7 +51,7 @@ namespace SessionDesk.Companion
         public int desktopCount;
     }
 
-    internal sealed class TopologyResponse
+    internal class TopologyResponse
     {
         public bool ok;
         public List<MonitorInfo> monitors;
@@ -57,14 +59,14 @@ namespace SessionDesk.Companion
         public List<WindowInfo> windows;
     }
 
-    internal sealed class EnsureDesktopsResponse
+    internal class EnsureDesktopsResponse
     {
         public bool ok;
         public string method;
         public List<DesktopInfo> desktops;
     }
 
-    internal sealed class MoveWindowResponse
+    internal class MoveWindowResponse
     {
         public bool ok;
         public string method;
@@ -73,7 +75,7 @@ namespace SessionDesk.Companion
         public string error;
     }
 
-    internal sealed class SwitchDesktopResponse
+    internal class SwitchDesktopResponse
     {
         public bool ok;
         public string method;
@@ -82,7 +84,7 @@ namespace SessionDesk.Companion
         public string error;
     }
 
-    internal sealed class MonitorInfo
+    internal class MonitorInfo
     {
         public int index;
         public string name;
@@ -91,7 +93,7 @@ namespace SessionDesk.Companion
         public RectInfo workArea;
     }
 
-    internal sealed class DesktopInfo
+    internal class DesktopInfo
     {
         public int index;
         public string id;
@@ -99,7 +101,7 @@ namespace SessionDesk.Companion
         public bool isCurrent;
     }
 
-    internal sealed class WindowInfo
+    internal class WindowInfo
     {
         public long hwnd;
         public int pid;

@@ -4,20 +4,14 @@ using System.Runtime.InteropServices;
 
 namespace SessionDesk.Companion
 {
-    /// <summary>
-    /// Virtual desktops through the shell's COM objects. The internal manager is undocumented and
-    /// its interface ids change between Windows builds, so only the Windows 11 24H2 set is tried;
-    /// the public manager can still tell which desktop a window is on.
-    /// </summary>
+    // The shell's internal desktop manager is undocumented and changes its ids between builds;
+    // only the Windows 11 24H2 set is tried.
     internal sealed class VirtualDesktopService
     {
         private static readonly Guid CLSID_ImmersiveShell = new Guid("C2F03A33-21F5-47FA-B4BB-156362A2F239");
         private static readonly Guid CLSID_VirtualDesktopManager = new Guid("AA509086-5CA9-4C25-8F95-589D3C07B48A");
         private static readonly Guid SID_VirtualDesktopManagerInternal = new Guid("C5E0CDCA-7B6E-41B2-9FC4-D93975CC467B");
-        private static readonly Guid IID_VirtualDesktopManagerInternal = new Guid("53F5CA0B-158F-4124-900C-057158060B27");
-        private static readonly Guid IID_ApplicationViewCollection = new Guid("1841C6D7-4F9D-42C0-AF41-8747538F10E5");
-        private static readonly Guid IID_VirtualDesktop = new Guid("3F07F4BE-B107-441A-AF0F-39D82529072C");
-        private const string NoInternalManager = "The internal virtual desktop manager is not available on this Windows build.";
+        private const string NoInternalManager = "The internal virtual desktop manager is not available.";
 
         [DllImport("combase.dll", CharSet = CharSet.Unicode)]
         private static extern int WindowsCreateString(string sourceString, int length, out IntPtr hstring);
@@ -28,10 +22,13 @@ namespace SessionDesk.Companion
         [DllImport("combase.dll")]
         private static extern int WindowsDeleteString(IntPtr hstring);
 
+        // Each method's last out parameter is its return value; a slot never called has no
+        // parameters, as only its place matters. HSTRING is an IntPtr: Mono cannot marshal HString.
         [ComImport, Guid("6D5140C1-7436-11CE-8034-00AA006009FA"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IServiceProvider
         {
-            void QueryService(ref Guid guidService, ref Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object ppvObject);
+            [return: MarshalAs(UnmanagedType.IUnknown)]
+            object QueryService(ref Guid guidService, ref Guid riid);
         }
 
         [ComImport, Guid("372E1D3B-38D3-42E4-A15B-8AB2B178F513"), InterfaceType(ComInterfaceType.InterfaceIsIInspectable)]
@@ -42,52 +39,52 @@ namespace SessionDesk.Companion
         [ComImport, Guid("92CA9DCD-5622-4BBA-A805-5E9F541BD8C9"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IObjectArray
         {
-            void GetCount(out uint count);
-            void GetAt(uint index, ref Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object ppv);
+            uint GetCount();
+            [return: MarshalAs(UnmanagedType.IUnknown)]
+            object GetAt(uint index, ref Guid riid);
         }
 
         [ComImport, Guid("3F07F4BE-B107-441A-AF0F-39D82529072C"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IVirtualDesktop
         {
-            void IsViewVisible(IApplicationView view, out bool visible);
-            void GetId(out Guid id);
-            // HSTRING is passed as IntPtr because Mono cannot marshal UnmanagedType.HString.
-            void GetName(out IntPtr name);
+            void IsViewVisible();
+            Guid GetId();
+            IntPtr GetName();
         }
 
         [ComImport, Guid("53F5CA0B-158F-4124-900C-057158060B27"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IVirtualDesktopManagerInternal
         {
-            void GetCount(out int count);
+            int GetCount();
             void MoveViewToDesktop(IApplicationView view, IVirtualDesktop desktop);
-            void CanViewMoveDesktops(IApplicationView view, out bool canMove);
-            void GetCurrentDesktop(out IVirtualDesktop desktop);
-            void GetDesktops(out IObjectArray desktops);
-            void GetAdjacentDesktop(IVirtualDesktop from, int direction, out IVirtualDesktop desktop);
+            void CanViewMoveDesktops();
+            IVirtualDesktop GetCurrentDesktop();
+            IObjectArray GetDesktops();
+            void GetAdjacentDesktop();
             void SwitchDesktop(IVirtualDesktop desktop);
-            void SwitchDesktopAndMoveForegroundView(IVirtualDesktop desktop);
-            void CreateDesktop(out IVirtualDesktop desktop);
-            void MoveDesktop(IVirtualDesktop desktop, int index);
-            void RemoveDesktop(IVirtualDesktop desktop, IVirtualDesktop fallback);
-            void FindDesktop(ref Guid desktopId, out IVirtualDesktop desktop);
-            void GetDesktopSwitchIncludeExcludeViews(IVirtualDesktop desktop, out IObjectArray include, out IObjectArray exclude);
+            void SwitchDesktopAndMoveForegroundView();
+            IVirtualDesktop CreateDesktop();
+            void MoveDesktop();
+            void RemoveDesktop();
+            IVirtualDesktop FindDesktop(ref Guid desktopId);
+            void GetDesktopSwitchIncludeExcludeViews();
             void SetDesktopName(IVirtualDesktop desktop, IntPtr name);
         }
 
         [ComImport, Guid("1841C6D7-4F9D-42C0-AF41-8747538F10E5"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IApplicationViewCollection
         {
-            void GetViews(out IObjectArray views);
-            void GetViewsByZOrder(out IObjectArray views);
-            void GetViewsByAppUserModelId([MarshalAs(UnmanagedType.LPWStr)] string id, out IObjectArray views);
-            void GetViewForHwnd(IntPtr hWnd, out IApplicationView view);
+            void GetViews();
+            void GetViewsByZOrder();
+            void GetViewsByAppUserModelId();
+            IApplicationView GetViewForHwnd(IntPtr hWnd);
         }
 
         [ComImport, Guid("A5CD92FF-29BE-454C-8D04-D82879FB3F1B"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IVirtualDesktopManager
         {
-            void IsWindowOnCurrentVirtualDesktop(IntPtr topLevelWindow, out bool onCurrentDesktop);
-            void GetWindowDesktopId(IntPtr topLevelWindow, out Guid desktopId);
+            void IsWindowOnCurrentVirtualDesktop();
+            Guid GetWindowDesktopId(IntPtr topLevelWindow);
         }
 
         private static readonly IVirtualDesktopManagerInternal Manager;
@@ -103,16 +100,16 @@ namespace SessionDesk.Companion
             {
                 PublicManager = (IVirtualDesktopManager)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_VirtualDesktopManager));
             }
-            catch
-            {
-                PublicManager = null;
-            }
+            catch { }
 
             try
             {
                 var shell = (IServiceProvider)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_ImmersiveShell));
-                Manager = (IVirtualDesktopManagerInternal)QueryService(shell, SID_VirtualDesktopManagerInternal, IID_VirtualDesktopManagerInternal);
-                Views = (IApplicationViewCollection)QueryService(shell, IID_ApplicationViewCollection, IID_ApplicationViewCollection);
+                var service = SID_VirtualDesktopManagerInternal;
+                var iid = typeof(IVirtualDesktopManagerInternal).GUID;
+                Manager = (IVirtualDesktopManagerInternal)shell.QueryService(ref service, ref iid);
+                service = iid = typeof(IApplicationViewCollection).GUID;
+                Views = (IApplicationViewCollection)shell.QueryService(ref service, ref iid);
             }
             catch (Exception ex)
             {
@@ -122,15 +119,9 @@ namespace SessionDesk.Companion
             }
         }
 
-        public string ComBackend
-        {
-            get { return Manager != null ? "win11_24h2" : PublicManager != null ? "public" : "none"; }
-        }
+        public string ComBackend => Manager != null ? "win11_24h2" : PublicManager != null ? "public" : "none";
 
-        public bool CanMoveDirectly
-        {
-            get { return Manager != null; }
-        }
+        public bool CanMoveDirectly => Manager != null;
 
         public List<DesktopInfo> GetDesktops()
         {
@@ -138,19 +129,15 @@ namespace SessionDesk.Companion
             if (Manager == null)
                 return result;
 
-            IVirtualDesktop current;
-            Manager.GetCurrentDesktop(out current);
-            var currentId = GetId(current);
+            var currentId = Manager.GetCurrentDesktop().GetId();
             foreach (var desktop in ListDesktops())
             {
-                IntPtr name;
-                desktop.GetName(out name);
-                var id = GetId(desktop);
+                var id = desktop.GetId();
                 result.Add(new DesktopInfo
                 {
                     index = result.Count,
                     id = id.ToString(),
-                    name = ReadAndDeleteHString(name),
+                    name = ReadAndDeleteHString(desktop.GetName()),
                     isCurrent = id == currentId
                 });
             }
@@ -159,19 +146,12 @@ namespace SessionDesk.Companion
 
         public List<DesktopInfo> EnsureDesktops(int minCount, List<string> names, out string method)
         {
+            method = Manager != null ? "com" : "none";
             if (Manager == null)
-            {
-                method = "none";
                 return GetDesktops();
-            }
 
-            int count;
-            Manager.GetCount(out count);
-            for (; count < minCount; count++)
-            {
-                IVirtualDesktop created;
-                Manager.CreateDesktop(out created);
-            }
+            for (int count = Manager.GetCount(); count < minCount; count++)
+                Manager.CreateDesktop();
 
             var desktops = GetDesktops();
             var objects = ListDesktops();
@@ -181,16 +161,9 @@ namespace SessionDesk.Companion
                     continue;
                 IntPtr name;
                 WindowsCreateString(names[i], names[i].Length, out name);
-                try
-                {
-                    Manager.SetDesktopName(objects[i], name);
-                }
-                finally
-                {
-                    WindowsDeleteString(name);
-                }
+                Manager.SetDesktopName(objects[i], name);
+                WindowsDeleteString(name);
             }
-            method = "com";
             return GetDesktops();
         }
 
@@ -212,13 +185,9 @@ namespace SessionDesk.Companion
 
         public Guid GetWindowDesktopId(IntPtr hWnd)
         {
-            if (PublicManager == null)
-                return Guid.Empty;
             try
             {
-                Guid id;
-                PublicManager.GetWindowDesktopId(hWnd, out id);
-                return id;
+                return PublicManager != null ? PublicManager.GetWindowDesktopId(hWnd) : Guid.Empty;
             }
             catch (COMException)
             {
@@ -234,13 +203,8 @@ namespace SessionDesk.Companion
                 return false;
             try
             {
-                IApplicationView view;
-                Views.GetViewForHwnd(hWnd, out view);
-                IVirtualDesktop desktop;
-                if (desktopId != Guid.Empty)
-                    Manager.FindDesktop(ref desktopId, out desktop);
-                else
-                    desktop = ListDesktops()[index];
+                var view = Views.GetViewForHwnd(hWnd);
+                var desktop = desktopId != Guid.Empty ? Manager.FindDesktop(ref desktopId) : ListDesktops()[index];
                 Manager.MoveViewToDesktop(view, desktop);
                 return true;
             }
@@ -276,49 +240,22 @@ namespace SessionDesk.Companion
             return true;
         }
 
-        private static object QueryService(IServiceProvider provider, Guid service, Guid riid)
-        {
-            object result;
-            provider.QueryService(ref service, ref riid, out result);
-            return result;
-        }
-
         private static List<IVirtualDesktop> ListDesktops()
         {
-            IObjectArray array;
-            Manager.GetDesktops(out array);
-            uint count;
-            array.GetCount(out count);
+            var array = Manager.GetDesktops();
+            var iid = typeof(IVirtualDesktop).GUID;
             var desktops = new List<IVirtualDesktop>();
-            for (uint i = 0; i < count; i++)
-            {
-                var iid = IID_VirtualDesktop;
-                object item;
-                array.GetAt(i, ref iid, out item);
-                desktops.Add((IVirtualDesktop)item);
-            }
+            for (uint i = 0, count = array.GetCount(); i < count; i++)
+                desktops.Add((IVirtualDesktop)array.GetAt(i, ref iid));
             return desktops;
-        }
-
-        private static Guid GetId(IVirtualDesktop desktop)
-        {
-            Guid id;
-            desktop.GetId(out id);
-            return id;
         }
 
         private static string ReadAndDeleteHString(IntPtr hstring)
         {
-            try
-            {
-                uint length;
-                var buffer = WindowsGetStringRawBuffer(hstring, out length);
-                return Marshal.PtrToStringUni(buffer, (int)length);
-            }
-            finally
-            {
-                WindowsDeleteString(hstring);
-            }
+            uint length;
+            var text = Marshal.PtrToStringUni(WindowsGetStringRawBuffer(hstring, out length), (int)length);
+            WindowsDeleteString(hstring);
+            return text;
         }
     }
 }

@@ -1,9 +1,6 @@
-/* Stand-in for Windows, not part of the program: the few user32, kernel32, ole32 and combase calls
- * and the shell's virtual-desktop COM objects that SessionDesk.Companion uses, so that it runs under
- * Mono on a machine without Windows. Built into stubs/bin/libwinapi.so, with the symlinks
- * libuser32.so, libkernel32.so, libole32.so and libcombase.so, so every name shares one state.
- * It reads the world file named by STANDIN_WORLD on first use (its format is in stubs/world.txt)
- * and keeps every change in memory for the life of the process. */
+/* Stand-in for Windows, not part of the program: the user32, kernel32, ole32 and combase calls and
+ * shell virtual-desktop COM objects the program uses. One library, so one state: the world file
+ * named by STANDIN_WORLD (see stubs/world.txt), read on first use, then kept in memory. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -16,15 +13,8 @@ typedef intptr_t HWND;
 typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
 typedef struct { int32_t left, top, right, bottom; } RECT;
 typedef struct { uint32_t cbSize; RECT rcMonitor, rcWork; uint32_t dwFlags; WCHAR szDevice[32]; } MONITORINFOEXW;
-typedef struct
-{
-    uint32_t dwSize, cntUsage, th32ProcessID;
-    uintptr_t th32DefaultHeapID;
-    uint32_t th32ModuleID, cntThreads, th32ParentProcessID;
-    int32_t pcPriClassBase;
-    uint32_t dwFlags;
-    WCHAR szExeFile[260];
-} PROCESSENTRY32W;
+typedef struct { uint32_t dwSize, cntUsage, th32ProcessID; uintptr_t th32DefaultHeapID;
+    uint32_t th32ModuleID, cntThreads, th32ParentProcessID, pcPriClassBase, dwFlags; WCHAR szExeFile[260]; } PROCESSENTRY32W;
 
 #define S_OK 0
 #define E_NOTIMPL ((HRESULT)0x80004001)
@@ -45,43 +35,34 @@ static Window windows[128];
 static int nmonitors, ndesktops, nprocesses, nwindows, current, loaded, cursor;
 static void *desktop_vtbl[], *view_vtbl[];
 
-static void widen(WCHAR *out, const char *s, int max)
-{
+/* World files are Latin-1. */
+static void widen(WCHAR *out, const char *s, int max) {
     int n = 0;
-    while (*s && n < max - 1)
-    {
-        unsigned c = (unsigned char)*s++;
-        if (c >= 0xE0 && s[0] && s[1]) { c = (c & 15) << 12 | (s[0] & 63) << 6 | (s[1] & 63); s += 2; }
-        else if (c >= 0xC0 && s[0]) c = (c & 31) << 6 | (*s++ & 63);
-        out[n++] = (WCHAR)c;
-    }
+    while (s[n] && n < max - 1)
+        out[n] = (unsigned char)s[n], n++;
     out[n] = 0;
 }
 
-static int wcopy(WCHAR *dst, const WCHAR *src, int max)
-{
+static int wcopy(WCHAR *dst, const WCHAR *src, int max) {
     int n = 0;
     while (src[n] && n < max - 1) { dst[n] = src[n]; n++; }
     if (max > 0) dst[n] = 0;
     return n;
 }
 
-static void parse_guid(GUID *g, const char *s)
-{
+static void parse_guid(GUID *g, const char *s) {
     memset(g, 0, sizeof *g);
     sscanf(s, "%8x-%4hx-%4hx-%2hhx%2hhx-%2hhx%2hhx%2hhx%2hhx%2hhx%2hhx", &g->a, &g->b, &g->c,
            &g->d[0], &g->d[1], &g->d[2], &g->d[3], &g->d[4], &g->d[5], &g->d[6], &g->d[7]);
 }
 
-static int guid_is(const GUID *g, const char *s)
-{
+static int guid_is(const GUID *g, const char *s) {
     GUID t;
     parse_guid(&t, s);
     return !memcmp(g, &t, sizeof t);
 }
 
-static Object *add_desktop(const char *name)
-{
+static Object *add_desktop(const char *name) {
     int i = ndesktops++;
     desktops[i].com.vtbl = desktop_vtbl;
     desktops[i].com.index = i;
@@ -89,42 +70,33 @@ static Object *add_desktop(const char *name)
     return &desktops[i].com;
 }
 
-static void load(void)
-{
+static void load(void) {
     char line[1024], word[64], arg[64];
     FILE *f;
     if (loaded++)
         return;
     f = getenv("STANDIN_WORLD") ? fopen(getenv("STANDIN_WORLD"), "r") : NULL;
-    while (f && fgets(line, sizeof line, f))
-    {
+    while (f && fgets(line, sizeof line, f)) {
         int n = 0, w, h;
         line[strcspn(line, "\r\n")] = 0;
         if (sscanf(line, "%63s", word) != 1 || word[0] == '#')
             continue;
-        if (!strcmp(word, "monitor"))
-        {
+        if (!strcmp(word, "monitor")) {
             RECT *r = &monitors[nmonitors].r;
             sscanf(line, "%*s %d %d %d %d %n", &r->left, &r->top, &w, &h, &n);
             r->right = r->left + w;
             r->bottom = r->top + h;
             monitors[nmonitors++].primary = n && !strcmp(line + n, "primary");
-        }
-        else if (!strcmp(word, "desktop") && sscanf(line, "%*s %63s %n", arg, &n) >= 1)
-        {
+        } else if (!strcmp(word, "desktop") && sscanf(line, "%*s %63s %n", arg, &n) >= 1) {
             parse_guid(&desktops[ndesktops].id, arg);
             add_desktop(n ? line + n : "");
-        }
-        else if (!strcmp(word, "current"))
+        } else if (!strcmp(word, "current"))
             sscanf(line, "%*s %d", &current);
-        else if (!strcmp(word, "process") && sscanf(line, "%*s %63s %d %n", arg, &processes[nprocesses].parent, &n) == 2)
-        {
+        else if (!strcmp(word, "process") && sscanf(line, "%*s %63s %d %n", arg, &processes[nprocesses].parent, &n) == 2) {
             /* "self" is the process that loaded the stand-in, so a parent-process walk can start there. */
             processes[nprocesses].pid = strcmp(arg, "self") ? atoi(arg) : (int)getpid();
             widen(processes[nprocesses++].exe, line + n, 260);
-        }
-        else if (!strcmp(word, "window"))
-        {
+        } else if (!strcmp(word, "window")) {
             Window *x = &windows[nwindows];
             long long hwnd;
             if (sscanf(line, "%*s %lli %d %63s %d %d %d %d %d %d %n", &hwnd, &x->pid, arg, &x->show, &x->desktop,
@@ -143,8 +115,7 @@ static void load(void)
         fclose(f);
 }
 
-static Window *find_window(HWND h)
-{
+static Window *find_window(HWND h) {
     load();
     for (int i = 0; i < nwindows; i++)
         if (windows[i].hwnd == h)
@@ -152,8 +123,7 @@ static Window *find_window(HWND h)
     return NULL;
 }
 
-static int find_process(int pid)
-{
+static int find_process(int pid) {
     load();
     for (int i = 0; i < nprocesses; i++)
         if (processes[i].pid == pid)
@@ -164,8 +134,7 @@ static int find_process(int pid)
 /* user32 */
 int SetProcessDpiAwarenessContext(intptr_t context) { return 1; }
 
-int EnumDisplayMonitors(intptr_t hdc, RECT *clip, int (*proc)(intptr_t, intptr_t, RECT *, intptr_t), intptr_t data)
-{
+int EnumDisplayMonitors(intptr_t hdc, RECT *clip, int (*proc)(intptr_t, intptr_t, RECT *, intptr_t), intptr_t data) {
     load();
     for (int i = 0; i < nmonitors; i++)
         if (!proc(i + 1, hdc, &monitors[i].r, data))
@@ -173,8 +142,7 @@ int EnumDisplayMonitors(intptr_t hdc, RECT *clip, int (*proc)(intptr_t, intptr_t
     return 1;
 }
 
-int GetMonitorInfoW(intptr_t monitor, MONITORINFOEXW *info)
-{
+int GetMonitorInfoW(intptr_t monitor, MONITORINFOEXW *info) {
     char device[32];
     int i = (int)monitor - 1;
     load();
@@ -182,16 +150,14 @@ int GetMonitorInfoW(intptr_t monitor, MONITORINFOEXW *info)
         return 0;
     info->rcMonitor = info->rcWork = monitors[i].r;
     info->dwFlags = monitors[i].primary;
-    if (info->cbSize >= sizeof *info)
-    {
+    if (info->cbSize >= sizeof *info) {
         snprintf(device, sizeof device, "\\\\.\\DISPLAY%d", i + 1);
         widen(info->szDevice, device, 32);
     }
     return 1;
 }
 
-int EnumWindows(int (*proc)(HWND, intptr_t), intptr_t data)
-{
+int EnumWindows(int (*proc)(HWND, intptr_t), intptr_t data) {
     load();
     for (int i = 0; i < nwindows; i++)
         if (!proc(windows[i].hwnd, data))
@@ -201,59 +167,51 @@ int EnumWindows(int (*proc)(HWND, intptr_t), intptr_t data)
 
 int IsWindow(HWND h) { return find_window(h) != NULL; }
 
-int IsWindowVisible(HWND h) { Window *w = find_window(h); return w && w->show != 0; }
+static int show_state(HWND h) { Window *w = find_window(h); return w ? w->show : 0; }
 
-int IsIconic(HWND h) { Window *w = find_window(h); return w && w->show == 2; }
+int IsWindowVisible(HWND h) { return show_state(h) != 0; }
 
-int IsZoomed(HWND h) { Window *w = find_window(h); return w && w->show == 3; }
+int IsIconic(HWND h) { return show_state(h) == 2; }
+
+int IsZoomed(HWND h) { return show_state(h) == 3; }
 
 int GetClassNameW(HWND h, WCHAR *buf, int max) { Window *w = find_window(h); return w ? wcopy(buf, w->cls, max) : 0; }
 
 int GetWindowTextW(HWND h, WCHAR *buf, int max) { Window *w = find_window(h); return w ? wcopy(buf, w->title, max) : 0; }
 
-uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid)
-{
+uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid) {
     Window *w = find_window(h);
     if (pid)
         *pid = w ? w->pid : 0;
     return w ? w->pid : 0;
 }
 
-int GetWindowRect(HWND h, RECT *r)
-{
+int GetWindowRect(HWND h, RECT *r) {
     Window *w = find_window(h);
     if (w)
         *r = w->r;
     return w != NULL;
 }
 
-int ShowWindow(HWND h, int cmd)
-{
+int ShowWindow(HWND h, int cmd) {
     Window *w = find_window(h);
-    int was_visible = w && w->show != 0;
+    int was_visible = show_state(h) != 0;
     if (w && cmd == SW_RESTORE)
         w->show = 1;
     return was_visible;
 }
 
-int SetWindowPos(HWND h, HWND after, int x, int y, int cx, int cy, unsigned flags)
-{
+int SetWindowPos(HWND h, HWND after, int x, int y, int cx, int cy, unsigned flags) {
     Window *w = find_window(h);
     if (w)
-    {
-        w->r.left = x;
-        w->r.top = y;
-        w->r.right = x + cx;
-        w->r.bottom = y + cy;
-    }
+        w->r = (RECT){ x, y, x + cx, y + cy };
     return w != NULL;
 }
 
 /* kernel32; a process handle is its pid. */
 intptr_t OpenProcess(uint32_t access, int inherit, uint32_t pid) { return find_process((int)pid) >= 0 ? pid : 0; }
 
-int QueryFullProcessImageNameW(intptr_t process, uint32_t flags, WCHAR *buf, uint32_t *size)
-{
+int QueryFullProcessImageNameW(intptr_t process, uint32_t flags, WCHAR *buf, uint32_t *size) {
     int i = find_process((int)process);
     if (i < 0)
         return 0;
@@ -265,8 +223,7 @@ int CloseHandle(intptr_t handle) { return 1; }
 
 intptr_t CreateToolhelp32Snapshot(uint32_t flags, uint32_t pid) { load(); return 1; }
 
-int Process32NextW(intptr_t snapshot, PROCESSENTRY32W *entry)
-{
+int Process32NextW(intptr_t snapshot, PROCESSENTRY32W *entry) {
     if (cursor >= nprocesses)
         return 0;
     entry->th32ProcessID = processes[cursor].pid;
@@ -275,18 +232,15 @@ int Process32NextW(intptr_t snapshot, PROCESSENTRY32W *entry)
     return 1;
 }
 
-int Process32FirstW(intptr_t snapshot, PROCESSENTRY32W *entry)
-{
+int Process32FirstW(intptr_t snapshot, PROCESSENTRY32W *entry) {
     cursor = 0;
     return Process32NextW(snapshot, entry);
 }
 
 /* combase: an HSTRING is its length followed by the characters; NULL is the empty string. */
-HRESULT WindowsCreateString(const WCHAR *s, uint32_t len, uint32_t **out)
-{
+HRESULT WindowsCreateString(const WCHAR *s, uint32_t len, uint32_t **out) {
     *out = NULL;
-    if (len)
-    {
+    if (len) {
         *out = calloc(1, sizeof(uint32_t) + 2 * (len + 1));
         **out = len;
         memcpy(*out + 1, s, 2 * len);
@@ -294,8 +248,7 @@ HRESULT WindowsCreateString(const WCHAR *s, uint32_t len, uint32_t **out)
     return S_OK;
 }
 
-const WCHAR *WindowsGetStringRawBuffer(uint32_t *h, uint32_t *len)
-{
+const WCHAR *WindowsGetStringRawBuffer(uint32_t *h, uint32_t *len) {
     static const WCHAR empty[1];
     if (len)
         *len = h ? *h : 0;
@@ -312,8 +265,7 @@ static HRESULT NotImplemented(void) { return E_NOTIMPL; }
 
 static HRESULT Desktop_GetId(Object *self, GUID *id) { *id = desktops[self->index].id; return S_OK; }
 
-static HRESULT Desktop_GetName(Object *self, uint32_t **name)
-{
+static HRESULT Desktop_GetName(Object *self, uint32_t **name) {
     WCHAR *s = desktops[self->index].name;
     uint32_t n = 0;
     while (s[n])
@@ -326,8 +278,7 @@ static void *view_vtbl[] = { QueryInterface, AddRef, Release };
 
 static HRESULT Array_GetCount(Object *self, uint32_t *n) { *n = ndesktops; return S_OK; }
 
-static HRESULT Array_GetAt(Object *self, uint32_t i, const GUID *iid, void **out)
-{
+static HRESULT Array_GetAt(Object *self, uint32_t i, const GUID *iid, void **out) {
     *out = i < (uint32_t)ndesktops ? &desktops[i].com : NULL;
     return *out ? S_OK : E_INVALIDARG;
 }
@@ -342,18 +293,13 @@ static HRESULT Manager_GetDesktops(Object *self, Object **out) { *out = &desktop
 static HRESULT Manager_SwitchDesktop(Object *self, Object *desktop) { current = desktop->index; return S_OK; }
 
 /* A new desktop's id is built from its index, so runs repeat. */
-static HRESULT Manager_CreateDesktop(Object *self, Object **out)
-{
-    if (ndesktops >= 64)
-        return E_INVALIDARG;
-    memset(&desktops[ndesktops].id, 0, sizeof(GUID));
+static HRESULT Manager_CreateDesktop(Object *self, Object **out) {
     desktops[ndesktops].id.a = ndesktops + 1;
     *out = add_desktop("");
     return S_OK;
 }
 
-static HRESULT Manager_FindDesktop(Object *self, const GUID *id, Object **out)
-{
+static HRESULT Manager_FindDesktop(Object *self, const GUID *id, Object **out) {
     *out = NULL;
     for (int i = 0; i < ndesktops; i++)
         if (!memcmp(&desktops[i].id, id, sizeof *id))
@@ -361,13 +307,8 @@ static HRESULT Manager_FindDesktop(Object *self, const GUID *id, Object **out)
     return *out ? S_OK : TYPE_E_ELEMENTNOTFOUND;
 }
 
-static HRESULT Manager_SetDesktopName(Object *self, Object *desktop, uint32_t *name)
-{
-    WCHAR *s = desktops[desktop->index].name;
-    uint32_t n;
-    const WCHAR *raw = WindowsGetStringRawBuffer(name, &n);
-    s[n < 127 ? n : 127] = 0;
-    memcpy(s, raw, 2 * (n < 127 ? n : 127));
+static HRESULT Manager_SetDesktopName(Object *self, Object *desktop, uint32_t *name) {
+    wcopy(desktops[desktop->index].name, WindowsGetStringRawBuffer(name, NULL), 128);
     return S_OK;
 }
 
@@ -377,8 +318,7 @@ static void *manager_vtbl[] = { QueryInterface, AddRef, Release, Manager_GetCoun
     NotImplemented, Manager_SetDesktopName };
 static Object manager = { manager_vtbl };
 
-static HRESULT Views_GetViewForHwnd(Object *self, HWND h, Object **out)
-{
+static HRESULT Views_GetViewForHwnd(Object *self, HWND h, Object **out) {
     Window *w = find_window(h);
     *out = w ? &w->view : NULL;
     return w ? S_OK : TYPE_E_ELEMENTNOTFOUND;
@@ -387,8 +327,7 @@ static HRESULT Views_GetViewForHwnd(Object *self, HWND h, Object **out)
 static void *views_vtbl[] = { QueryInterface, AddRef, Release, NotImplemented, NotImplemented, NotImplemented, Views_GetViewForHwnd };
 static Object views = { views_vtbl };
 
-static HRESULT Shell_QueryService(Object *self, const GUID *service, const GUID *iid, void **out)
-{
+static HRESULT Shell_QueryService(Object *self, const GUID *service, const GUID *iid, void **out) {
     const char *collection = "1841C6D7-4F9D-42C0-AF41-8747538F10E5";
     *out = NULL;
     if (guid_is(service, "C5E0CDCA-7B6E-41B2-9FC4-D93975CC467B") && guid_is(iid, "53F5CA0B-158F-4124-900C-057158060B27"))
@@ -401,8 +340,7 @@ static HRESULT Shell_QueryService(Object *self, const GUID *service, const GUID 
 static void *shell_vtbl[] = { QueryInterface, AddRef, Release, Shell_QueryService };
 static Object shell = { shell_vtbl };
 
-static HRESULT Public_GetWindowDesktopId(Object *self, HWND h, GUID *id)
-{
+static HRESULT Public_GetWindowDesktopId(Object *self, HWND h, GUID *id) {
     Window *w = find_window(h);
     if (!w)
         return E_INVALIDARG;
@@ -414,8 +352,7 @@ static void *public_vtbl[] = { QueryInterface, AddRef, Release, NotImplemented, 
 static Object public_manager = { public_vtbl };
 
 /* ole32 */
-HRESULT CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const GUID *iid, void **out)
-{
+HRESULT CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const GUID *iid, void **out) {
     load();
     *out = NULL;
     if (guid_is(clsid, "C2F03A33-21F5-47FA-B4BB-156362A2F239"))
