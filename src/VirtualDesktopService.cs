@@ -189,7 +189,7 @@ namespace SessionDesk.Companion
             {
                 return PublicManager != null ? PublicManager.GetWindowDesktopId(hWnd) : Guid.Empty;
             }
-            catch (COMException)
+            catch
             {
                 return Guid.Empty;
             }
