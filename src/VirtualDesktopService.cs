@@ -153,11 +153,10 @@ namespace SessionDesk.Companion
             for (int count = Manager.GetCount(); count < minCount; count++)
                 Manager.CreateDesktop();
 
-            var desktops = GetDesktops();
             var objects = ListDesktops();
-            for (int i = 0; names != null && i < names.Count && i < desktops.Count; i++)
+            for (int i = 0; names != null && i < names.Count && i < objects.Count; i++)
             {
-                if (string.IsNullOrWhiteSpace(names[i]) || names[i] == desktops[i].name)
+                if (string.IsNullOrWhiteSpace(names[i]) || names[i] == ReadAndDeleteHString(objects[i].GetName()))
                     continue;
                 IntPtr name;
                 WindowsCreateString(names[i], names[i].Length, out name);
