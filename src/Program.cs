@@ -270,9 +270,8 @@ namespace SessionDesk.Companion {
             // ended up rather than where it was sent.
             var actualDesktopGuid = vdService.GetWindowDesktopId(hWnd);
             var actualDesktopIndex = VirtualDesktopService.FindDesktopIndexById(desktops, actualDesktopGuid);
-            // If the readback gives Guid.Empty, the id comes from the resolved index, which
-            // requires FindDesktopIndexById to return a valid index in that case.
-            var actualDesktopId = actualDesktopGuid != Guid.Empty ? actualDesktopGuid.ToString() : desktops[actualDesktopIndex].id;
+            // If the readback gives Guid.Empty, the id comes from the resolved target index.
+            var actualDesktopId = actualDesktopGuid != Guid.Empty ? actualDesktopGuid.ToString() : desktops[targetIndex].id;
 
             return new MoveWindowResponse {
                 ok = true,
